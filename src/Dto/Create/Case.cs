@@ -1,0 +1,7 @@
+namespace LanlaZa.Communicate.MetadataService.Dto.Create
+{
+	public class Case
+	{
+		public string Title { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace LanlaZa.Communicate.MetadataService.Dto.Create
+{
+	public class Comment
+	{
+		public string Text { get; set; }
+	}
+}
