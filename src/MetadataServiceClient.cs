@@ -233,9 +233,7 @@ namespace LanlaZa.Communicate.MetadataService.Client
 
 		public async Task<CaseList> SearchCasesAsync(string token, string searchTerm, CancellationToken cancellationToken, int page = 0)
 		{
-			// The search term is put into the query string without escaping, so a term containing
-			// '&', '#' or '=' changes the query that is sent.
-			var relativeUri = new Uri($"cases/search?page={page}&searchString={searchTerm}", UriKind.Relative);
+			var relativeUri = new Uri($"cases/search?page={page}&searchString={Uri.EscapeDataString(searchTerm)}", UriKind.Relative);
 			var response = await _requestExecutor.GetResponseAsync<CaseList>(HttpMethod.Get, relativeUri, token, cancellationToken);
 			return response.Content;
 		}

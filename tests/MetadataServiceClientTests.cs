@@ -106,11 +106,14 @@ namespace LanlaZa.Communicate.MetadataService.Client.Tests
 			await CreateAsync("Upper molar");
 			await CreateAsync("Incisor");
 			await CreateAsync("Lower Molar");
+			await CreateAsync("Bridge & crown #2");
 
 			var found = await _client.SearchCasesAsync(Token, "MOLAR");
+			var withQueryCharacters = await _client.SearchCasesAsync(Token, "& crown #2");
 
 			Assert.Equal(new[] { "Upper molar", "Lower Molar" }, found.Cases.Select(c => c.Title));
 			Assert.Equal(1, found.PageCount);
+			Assert.Equal(new[] { "Bridge & crown #2" }, withQueryCharacters.Cases.Select(c => c.Title));
 		}
 
 		[Fact]
