@@ -65,7 +65,7 @@ namespace LanlaZa.Communicate.MetadataService.Client
 		Task<T> GetAsync<T>(string token, Uri location, CancellationToken cancellationToken = default(CancellationToken));
 
 		/// <summary>
-		/// The searchTerm is sent unescaped in the query string.
+		/// The searchTerm is escaped before it is put into the query string.
 		/// </summary>
 		Task<CaseList> SearchCasesAsync(string token, string searchTerm, CancellationToken cancellationToken = default(CancellationToken), int page = 0);
 
